@@ -192,11 +192,11 @@ namespace InstallerClass
                 try
                 {
                     // Process.Start opens the .htm with whatever handler is registered for it.
-                    // Only FileLoadException is turned into a message.
+                    // A missing file or handler is turned into a message, and Commit goes on.
                     string path = Path.Combine(savedState["TargetDir"].ToString(), "ReleaseNotes.htm");
                     System.Diagnostics.Process.Start(path);
                 }
-                catch (FileLoadException exc)
+                catch (Exception exc)
                 {
                     MessageBox.Show(string.Format("The Release Notes could not be opened.\n\n{0}", exc.ToString()),
                     "Release Notes",
