@@ -332,9 +332,9 @@ namespace InstallerClass
                 myShortcut = (IWshShortcut)(myShell.CreateShortcut(shortcutURI));
                 // Explorer is started with the folder path as its argument, so the shortcut opens
                 // that folder in a window.
-                myShortcut.TargetPath = "C:\\Windows\\explorer.exe";
+                myShortcut.TargetPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
                 myShortcut.Description = description;
-                myShortcut.IconLocation = "C:\\Windows\\System32\\shell32.dll,3";
+                myShortcut.IconLocation = Path.Combine(Environment.SystemDirectory, "shell32.dll") + ",3";
                 myShortcut.Arguments = target;
                 myShortcut.Save();
             }

@@ -78,10 +78,10 @@ namespace InstallerClass.Tests
             foreach (string folder in new[] { _desktop, _quickLaunch })
             {
                 Dictionary<string, string> shortcut = Shortcut(Directory.GetFiles(folder, "*Exported Data.lnk").Single());
-                Assert.Equal("C:\\Windows\\explorer.exe", shortcut["TargetPath"]);
+                Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), shortcut["TargetPath"]);
                 Assert.StartsWith(_data, shortcut["Arguments"]);
                 Assert.EndsWith("\\Exported Data", shortcut["Arguments"]);
-                Assert.Equal("C:\\Windows\\System32\\shell32.dll,3", shortcut["IconLocation"]);
+                Assert.Equal(Path.Combine(Environment.SystemDirectory, "shell32.dll") + ",3", shortcut["IconLocation"]);
                 Assert.Equal("Open Exported Data folder", shortcut["Description"]);
             }
             Assert.Equal(2, Shortcuts().Length);
