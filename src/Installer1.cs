@@ -22,7 +22,7 @@ namespace InstallerClass
             {
                 // Quick Launch lives under the current user's roaming application data, so these
                 // shortcuts are always per-user.
-                return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft" + "\\Internet Explorer\\Quick Launch";
+                return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft\\Internet Explorer\\Quick Launch";
             }
         }
 
@@ -243,7 +243,7 @@ namespace InstallerClass
             string sourcePath = "";
             bool foundManuals = false;
             // look for drive where the In-situ install CD is temporarily mounted
-            for (int i = (0); i <= (drives.Length - 1); i++)
+            for (int i = 0; i < drives.Length; i++)
             {
                 sourcePath = drives[i].Name + "CalmeZa\\Resources\\Literature";
                 if (Directory.Exists(sourcePath))
