@@ -220,11 +220,10 @@ namespace InstallerClass
                     // /C makes cmd exit once DPInst returns. The working directory is set to
                     // USBDriversC, so DPInst.exe is resolved there. The process is not waited on,
                     // so Commit carries on while driver setup runs.
-                    string arg = "/C DPInst.exe /LM /A /SE";
                     ProcessStartInfo processInfo = new ProcessStartInfo();
                     processInfo.WorkingDirectory = Path.Combine(savedState["TargetDir"].ToString(), "USBDriversC");
                     processInfo.FileName = "cmd.exe";
-                    processInfo.Arguments = arg;
+                    processInfo.Arguments = "/C DPInst.exe /LM /A /SE";
                     Process driverscript = new Process();
                     driverscript.StartInfo = processInfo;
                     driverscript.Start();
@@ -306,7 +305,7 @@ namespace InstallerClass
 
                 // CreateShortcut returns an untyped COM object, so it must be cast to reach the
                 // shortcut properties. Nothing is written until Save.
-                myShortcut = (IWshShortcut)(myShell.CreateShortcut(shortcutURI));
+                myShortcut = (IWshShortcut)myShell.CreateShortcut(shortcutURI);
                 myShortcut.TargetPath = target;
                 myShortcut.Description = description;
                 myShortcut.Save();
@@ -329,7 +328,7 @@ namespace InstallerClass
                 WshShell myShell = new WshShellClass();
                 IWshShortcut myShortcut;
 
-                myShortcut = (IWshShortcut)(myShell.CreateShortcut(shortcutURI));
+                myShortcut = (IWshShortcut)myShell.CreateShortcut(shortcutURI);
                 // Explorer is started with the folder path as its argument, so the shortcut opens
                 // that folder in a window.
                 myShortcut.TargetPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
