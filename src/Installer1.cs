@@ -100,7 +100,7 @@ namespace InstallerClass
             // file name. For example, "C:\Program Files\App\" plus "App.exe" gives "C:\Program
             // Files\App\App.exe". The Exported Data target below likewise needs "datafolder" to
             // end in a backslash.
-            string targetFolder = Context.Parameters["path"].ToString() + Context.Parameters["exe"].ToString();
+            string target = Context.Parameters["path"].ToString() + Context.Parameters["exe"].ToString();
             
             // create Win-Situ shortcuts only if specified during install
             if (createWSDesktop)
@@ -131,14 +131,14 @@ namespace InstallerClass
                 if (folder == null)
                 { folder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); }
 
-                CreateWSShortcut(folder, ShortcutName, targetFolder, ShortcutDescription);
+                CreateWSShortcut(folder, ShortcutName, target, ShortcutDescription);
 
             }
             if (createWSQuickLaunch)
-            { CreateWSShortcut(QuickLaunchFolder, ShortcutName, targetFolder, ShortcutDescription);}
+            { CreateWSShortcut(QuickLaunchFolder, ShortcutName, target, ShortcutDescription);}
 
             // create Exported Data folder shortcuts if specified during install
-            targetFolder = Context.Parameters["datafolder"].ToString() + "WinSitu Data\\Exported Data";
+            target = Context.Parameters["datafolder"].ToString() + "WinSitu Data\\Exported Data";
 
             if (createEXPDesktop)
             {
@@ -164,11 +164,11 @@ namespace InstallerClass
                 if (folder == null)
                 { folder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); }
 
-                CreateEXPShortcut(folder, "Win-Situ 5 Exported Data", targetFolder, "Open Exported Data folder");
+                CreateEXPShortcut(folder, "Win-Situ 5 Exported Data", target, "Open Exported Data folder");
 
             }
             if (createEXPQuickLaunch)
-            { CreateEXPShortcut(QuickLaunchFolder, "Win-Situ 5 Exported Data", targetFolder, "Open Exported Data folder");}
+            { CreateEXPShortcut(QuickLaunchFolder, "Win-Situ 5 Exported Data", target, "Open Exported Data folder");}
         }
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand)]
             public override void Commit(IDictionary savedState)
@@ -210,8 +210,8 @@ namespace InstallerClass
                 throw new Exception(string.Format("The {0} parameter has not been provided for the {1} class.", "INSTALL_DRIVERS", this.GetType()));
             }
 
-            bool inst_drvr = (Context.Parameters["INSTALL_DRIVERS"] != string.Empty);
-            if (inst_drvr)
+            bool installDrivers = (Context.Parameters["INSTALL_DRIVERS"] != string.Empty);
+            if (installDrivers)
             {
                 // install USB drivers
                 try
